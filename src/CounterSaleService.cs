@@ -106,7 +106,8 @@ public static class CounterSaleService
                 .Where(x => excludeCounterId == null || x.CounterId != excludeCounterId)
                 .Select(x => x.InvoiceCode)
                 .Where(x => x != null && x != "")
-                .ToList()!,
+                .ToList()
+                .Select(x => x!.Trim()),
             StringComparer.OrdinalIgnoreCase);
 
         for (var n = 1; n < 100; n++)
@@ -129,10 +130,10 @@ public static class CounterSaleService
             return;
         }
 
-        // Compares untrimmed codes, while the repair method trims them.
+        // Compares trimmed codes, as the repair method does.
         var dup = db.Counters.AsEnumerable()
             .Any(x => x.CounterId != counter.CounterId
-                      && string.Equals(x.InvoiceCode, counter.InvoiceCode, StringComparison.OrdinalIgnoreCase));
+                      && string.Equals(x.InvoiceCode?.Trim(), counter.InvoiceCode.Trim(), StringComparison.OrdinalIgnoreCase));
         if (dup)
             counter.InvoiceCode = AllocateInvoiceCode(db, counter.CounterId);
     }
@@ -158,10 +159,11 @@ public static class CounterSaleService
         {
             if (string.IsNullOrWhiteSpace(counter.InvoiceCode))
             {
-                // Pending codes set earlier in this loop are unsaved, and the no-tracking query
-                // does not see them, so two blanked counters may get the same code.
+                // Saved at once, so the no-tracking query sees this code when the next blanked
+                // counter is given one.
                 counter.InvoiceCode = AllocateInvoiceCode(db, counter.CounterId);
                 seen.Add(counter.InvoiceCode);
+                db.SaveChanges();
             }
         }
 
