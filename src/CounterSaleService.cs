@@ -96,8 +96,9 @@ public static class CounterSaleService
     }
 
     /// <summary>
-    /// Gives the lowest free code from C1 to C99, ignoring case and blank codes. The counter being
-    /// recoded is excluded so it may keep or reuse its own code.
+    /// Gives the lowest free code from C1 to C99, ignoring case and blank codes and counting codes
+    /// not yet saved in this context. The counter being recoded is excluded so it may keep or reuse
+    /// its own code.
     /// </summary>
     public static string AllocateInvoiceCode(PosDbContext db, int? excludeCounterId = null)
     {
@@ -107,6 +108,9 @@ public static class CounterSaleService
                 .Select(x => x.InvoiceCode)
                 .Where(x => x != null && x != "")
                 .ToList()
+                .Concat(db.Counters.Local
+                    .Where(x => x.CounterId != excludeCounterId && !string.IsNullOrEmpty(x.InvoiceCode))
+                    .Select(x => x.InvoiceCode))
                 .Select(x => x!.Trim()),
             StringComparer.OrdinalIgnoreCase);
 
@@ -159,11 +163,9 @@ public static class CounterSaleService
         {
             if (string.IsNullOrWhiteSpace(counter.InvoiceCode))
             {
-                // Saved at once, so the no-tracking query sees this code when the next blanked
-                // counter is given one.
+                // Codes given earlier in this loop are unsaved; the allocation counts them too.
                 counter.InvoiceCode = AllocateInvoiceCode(db, counter.CounterId);
                 seen.Add(counter.InvoiceCode);
-                db.SaveChanges();
             }
         }
 
