@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using POS.Core.Entities;
+using POS.Core.Enums;
 using POS.Core.Licensing;
 
 namespace POS.Data.Services;
@@ -23,8 +24,8 @@ public static class CounterLanSales
     /// </summary>
     public static string? TryPushDraftSale(Sale sale, AppConfiguration config)
     {
-        if (config.SystemMode != POS.Core.Enums.SystemMode.Counter) return null;
-        if (sale.Status != POS.Core.Enums.SaleStatus.Completed || sale.Details.Count == 0) return null;
+        if (config.SystemMode != SystemMode.Counter) return null;
+        if (sale.Status != SaleStatus.Completed || sale.Details.Count == 0) return null;
         return PostSalePayload(config, sale);
     }
 
@@ -33,13 +34,13 @@ public static class CounterLanSales
     {
         using var db = factory.CreateDbContext();
         var config = db.Configurations.AsNoTracking().First();
-        if (config.SystemMode != POS.Core.Enums.SystemMode.Counter)
+        if (config.SystemMode != SystemMode.Counter)
             return null;
 
         var sale = db.Sales
             .AsNoTracking()
             .Include(x => x.Details)
-            .FirstOrDefault(x => x.SaleId == localSaleId && x.Status == POS.Core.Enums.SaleStatus.Completed);
+            .FirstOrDefault(x => x.SaleId == localSaleId && x.Status == SaleStatus.Completed);
         if (sale == null)
             return "Sale not found for LAN push.";
 
